@@ -145,7 +145,7 @@ internal sealed class NativeBridge(Action<string,string> notify, UpdateManager u
         {
             throw new InvalidOperationException("El enlace no es una URL web válida.");
         }
-        Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
+        Shell.Open(uri.ToString());
         return new { opened = true };
     }
 
@@ -177,7 +177,7 @@ internal sealed class NativeBridge(Action<string,string> notify, UpdateManager u
             // Los tipos que Windows considera ejecutables sólo se guardan.
             if (!AssocIsDangerous(Path.GetExtension(destination.TrimEnd('.', ' '))))
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(destination) { UseShellExecute = true });
+                Shell.Open(destination);
                 opened = true;
             }
         }

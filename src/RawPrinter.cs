@@ -86,7 +86,7 @@ internal static class RawPrinter
         if (string.IsNullOrWhiteSpace(printerName)) throw new ArgumentException("Falta el nombre de la impresora.", nameof(printerName));
         // Each Start call is paired with its End in a finally, innermost first, so the page, job
         // and handle are closed even when a write throws.
-        if (!OpenPrinter(printerName, out var handle, nint.Zero))
+        if (!OpenPrinter(printerName, out var handle, 0))
             throw new Win32Exception(Marshal.GetLastWin32Error(), $"No se pudo abrir la impresora “{printerName}”.");
         try
         {

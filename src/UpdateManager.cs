@@ -95,7 +95,7 @@ internal sealed class UpdateManager
                 Uri.TryCreate(status.DownloadPageUrl, UriKind.Absolute, out var page) &&
                 page.Scheme == Uri.UriSchemeHttps)
             {
-                Process.Start(new ProcessStartInfo(page.ToString()) { UseShellExecute = true });
+                Shell.Open(page.ToString());
                 return new(true, "download-page", null);
             }
             return new(false, "none", "La actualización todavía no tiene una descarga pública configurada.");
@@ -117,8 +117,8 @@ internal sealed class UpdateManager
         using (var response = await Http.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
         {
             response.EnsureSuccessStatusCode();
-            await using var input = await response.Content.ReadAsStreamAsync();
-            await using var output = File.Create(tempPath);
+            using var input = await response.Content.ReadAsStreamAsync();
+            using var output = File.Create(tempPath);
             await input.CopyToAsync(output);
         }
 
@@ -178,11 +178,11 @@ internal sealed class UpdateManager
     }
 
     private static string NormalizeHash(string hash) =>
-        hash.Trim().Replace("sha256:", "", StringComparison.OrdinalIgnoreCase).Replace(" ", "");
+        hash.Trim().ToLowerInvariant().Replace("sha256:", "").Replace(" ", "");
 
     private static async Task<string> Sha256FileAsync(string path)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
