@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace CyriRa.Desktop;
 
 /// <summary>
@@ -9,20 +5,20 @@ namespace CyriRa.Desktop;
 /// </summary>
 internal sealed record UpdateStatus(
     string CurrentVersion,
-    string LatestVersion,
+    string? LatestVersion,
     bool Available,
     bool Deferred,
     bool Mandatory,
     string ReleaseNotes,
-    string DownloadPageUrl,
-    string DownloadUrl,
-    string Sha256,
+    string? DownloadPageUrl,
+    string? DownloadUrl,
+    string? Sha256,
     string? Error = null);
 
 /// <summary>
-/// Unlike UpdateStatus, Error must always be supplied and is non-nullable.
+/// Unlike UpdateStatus, Error must always be supplied, as null when nothing failed.
 /// </summary>
 internal sealed record InstallUpdateResult(
     bool Started,
     string Mode,
-    string Error);
+    string? Error);
