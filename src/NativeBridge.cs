@@ -76,7 +76,6 @@ internal sealed class NativeBridge(Action<string,string> notify, UpdateManager u
 
     private async Task<object> InstallUpdateAsync(JsonElement payload)
     {
-        _ = payload;
         // The check is repeated with deferral ignored, so installing works for a deferred version
         // and uses the freshly fetched manifest rather than anything the page sends.
         var status = await updates.CheckAsync(ignoreDefer: true);
